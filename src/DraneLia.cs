@@ -60,9 +60,10 @@ namespace WComp.UPnPDevice
 		}
 
 		/// <summary>
-		/// This is the default address used by the constructor. Set Uri to reach any other device.
+		/// This is the default address used by the constructor: the environment variable DRANELIA_URI when
+		/// it is set, else the fixed address. Set Uri to reach any other device.
 		/// </summary>
-		private string _uri = "http://192.168.1.128:55556/";
+		private string _uri = Environment.GetEnvironmentVariable("DRANELIA_URI") ?? "http://192.168.1.128:55556/";
 
 		/// <summary>
 		/// Gets or sets the Uri used to connect to the device
