@@ -128,7 +128,8 @@ namespace OpenSource.UPnP
 						context.Response.StatusCode = 412;
 					}
 					context.Response.Close();
-					foreach (var value in properties == null ? Enumerable.Empty<XElement>() : properties.Elements().Elements())
+					if (properties == null) continue;
+					foreach (var value in properties.Elements().Elements())
 					{
 						var variable = service.GetStateVariableObject(value.Name.LocalName);
 						if (variable != null) Call(() => variable.Set(value.Value));
@@ -273,7 +274,7 @@ namespace OpenSource.UPnP
 					}
 					catch (Exception)
 					{
-						granted = 0;
+						// not accepted, or no time granted: nothing to renew
 					}
 					if (handler != null)
 					{
