@@ -309,6 +309,8 @@ namespace WComp.UPnPDevice
 			{
 				_factory.Shutdown();
 			}
+			// Once disconnected, _GetUDN no longer reports the old device.
+			_device = null;
 			// Passing a null exception skips the timeout filter, so every disconnect reports
 			// failure and sets IsConnected to false. Because _TryToConnect and the Uri setter both
 			// disconnect first, subscribers get a _DeviceFailed before each new attempt, and also
