@@ -309,8 +309,14 @@ namespace WComp.UPnPDevice
 			{
 				_factory.Shutdown();
 			}
-			// Once disconnected, _GetUDN no longer reports the old device.
+			// Once disconnected, _GetUDN no longer reports the old device, and the get...Value
+			// methods no longer call it.
 			_device = null;
+			_upnporgIdgetDistanceValue = null;
+			_upnporgIdgetHumidityValue = null;
+			_upnporgIdgetMoistureValue = null;
+			_upnporgIdgetMotionValue = null;
+			_upnporgIdgetSensorValue = null;
 			// Passing a null exception skips the timeout filter, so every disconnect reports
 			// failure and sets IsConnected to false. Because _TryToConnect and the Uri setter both
 			// disconnect first, subscribers get a _DeviceFailed before each new attempt, and also
